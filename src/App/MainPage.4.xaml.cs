@@ -6,8 +6,8 @@ using Microsoft.Maui.Graphics;
 
 public partial class MainPage : ContentPage
 {
-    // Item template of the notifications list declared in MainPage.xaml.
-    internal static object LoadDataTemplate()
+    // Item template of the history list that InitializeComponent builds in MainPage.3.xaml.cs.
+    internal static object LoadHistoryItemTemplate()
     {
         var stateLabel = new Label { FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = Color.FromArgb("#374151") };
         Grid.SetColumn(stateLabel, 0);
