@@ -674,7 +674,8 @@ public partial class MainPage : ContentPage
     }
 
     /// <summary>
-    /// Parsing tries the invariant culture first, then de-DE, then the invariant culture again with
+    /// Parsing tries the invariant culture first, without thousands separators so that "12,5" is
+    /// not read there as 125, then de-DE ("12,5", "1.234,56"), then the invariant culture again with
     /// commas replaced by dots. The first parse that succeeds decides the value.
     /// </summary>
     private static bool TryParseStatDecimal(
@@ -690,7 +691,7 @@ public partial class MainPage : ContentPage
 
         if (decimal.TryParse(
                 value,
-                System.Globalization.NumberStyles.Number,
+                System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out number))
         {
