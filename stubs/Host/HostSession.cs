@@ -1,6 +1,5 @@
 // Stand-in for the phone: starts the real app through MauiProgram.CreateMauiApp(), shows MainPage
 // and takes the commands a user would give it.
-using System.Text;
 using GetMeNotified.App;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Handlers;
@@ -36,8 +35,9 @@ public sealed class HostSession
         {
             var mauiApp = MauiProgram.CreateMauiApp();
             var application = mauiApp.Services.GetRequiredService<IApplication>();
-            var window = (Window)application.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
-            window.Handler = new HostWindowHandler(new MauiContext(mauiApp.Services));
+            var context = new MauiContext(mauiApp.Services);
+            var window = (Window)application.CreateWindow(new ActivationState(context));
+            window.Handler = new HostWindowHandler(context);
 
             var content = ((Shell)window.Page!).CurrentItem.CurrentItem.CurrentItem;
             Page = (MainPage)((IShellContentController)content).GetOrCreateContent();
