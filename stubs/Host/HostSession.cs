@@ -17,6 +17,7 @@ public sealed class HostSession
     static HostSession()
     {
         DispatcherProvider.SetCurrent(Ui);
+        NotificationPermission.Install();
     }
 
     /// <summary>

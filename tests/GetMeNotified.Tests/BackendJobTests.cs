@@ -24,6 +24,20 @@ public class BackendJobTests : IAsyncLifetime
     public async Task DisposeAsync() => await _backend.DisposeAsync();
 
     [Fact]
+    public void Start_RegistersTheDevice_AndFcmCheckShowsTheKeptToken()
+    {
+        var dataDirectory = Directory.CreateTempSubdirectory("gmn-test").FullName;
+        var phone = Phone.Start(dataDirectory);
+        Assert.Contains("Gerät automatisch registriert.", phone.Screen());
+
+        phone.Execute("tap Anzeigen");
+        var screen = phone.Execute("tap FCM prüfen");
+
+        Assert.Contains("FCM Token erhalten.", screen);
+        Assert.Contains("  | " + File.ReadAllText(Path.Combine(dataDirectory, "fcm_token.txt")), screen);
+    }
+
+    [Fact]
     public void LinkDevice_ShowsTheCustomerAndDeviceIdsTheServerGave()
     {
         var phone = Phone.Start();
@@ -125,9 +139,9 @@ public class BackendJobTests : IAsyncLifetime
         await registration.RegisterFcmTokenAsync("registered-token");
         var result = await registration.LinkDeviceAsync("MUSTER-2026", "Testgerät");
 
-        // The plugin's own token would have been the server's second token.
+        // The plugin's own token, registered at the start, is the server's first token.
         Assert.True(result.Linked);
-        Assert.Equal(1, result.DeviceTokenId);
+        Assert.Equal(2, result.DeviceTokenId);
         Assert.Equal(200, result.HttpStatusCode);
     }
 }

@@ -5,7 +5,7 @@ namespace GetMeNotified.Tests;
 public class LocalJobTests
 {
     [Fact]
-    public void Start_ShowsAppInfoAndTriesRegistration_AndLoadsTheSavedKeyOnTheNextStart()
+    public void Start_ShowsAppInfoAndThePermission_AndLoadsTheSavedKeyOnTheNextStart()
     {
         var dataDirectory = Directory.CreateTempSubdirectory("gmn-test").FullName;
         var phone = Phone.Start(dataDirectory);
@@ -13,8 +13,7 @@ public class LocalJobTests
 
         Assert.Contains("Beta · Version 1.0 (1.0.0.0)", screen);
         Assert.Contains("GetMeNotified · Paket: GetMeNotified.App · Version: 1.0 (1.0.0.0)", screen);
-        // Permissions cannot be stood in on this host, so the automatic registration ends in its error.
-        Assert.Contains("Fehler: ", screen);
+        Assert.Contains("Benachrichtigungen: erlaubt", screen);
 
         phone.Execute("type API-Key nur lokal eingeben = key-1234");
         phone.Execute("tap Key speichern");
@@ -131,14 +130,24 @@ public class LocalJobTests
     }
 
     [Fact]
-    public void RefreshAppInfo_ReportsTheRefresh()
+    public void RefreshAppInfo_AndFcmCheck_ShowThePermissionDenied()
     {
-        var phone = Phone.Start();
+        Environment.SetEnvironmentVariable("GETMENOTIFIED_NOTIFICATION_PERMISSION", "denied");
+        try
+        {
+            var phone = Phone.Start();
+            phone.Execute("tap Anzeigen");
 
-        var screen = phone.Execute("tap Aktualisieren");
+            Assert.Contains("Benachrichtigungen wurden nicht erlaubt.", phone.Execute("tap FCM prüfen"));
 
-        Assert.Contains("App-Information aktualisiert.", screen);
-        Assert.Contains("Benachrichtigungsstatus konnte nicht geprüft werden: ", screen);
+            var screen = phone.Execute("tap Aktualisieren");
+            Assert.Contains("App-Information aktualisiert.", screen);
+            Assert.Contains("Benachrichtigungen: nicht erlaubt", screen);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GETMENOTIFIED_NOTIFICATION_PERMISSION", null);
+        }
     }
 
     [Fact]
