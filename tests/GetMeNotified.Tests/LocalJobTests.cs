@@ -138,11 +138,12 @@ public class LocalJobTests
             var phone = Phone.Start();
             phone.Execute("tap Anzeigen");
 
-            Assert.Contains("Benachrichtigungen wurden nicht erlaubt.", phone.Execute("tap FCM prüfen"));
-
+            // The refresh replaces the start's status, so the FCM check below must write it again.
             var screen = phone.Execute("tap Aktualisieren");
             Assert.Contains("App-Information aktualisiert.", screen);
             Assert.Contains("Benachrichtigungen: nicht erlaubt", screen);
+
+            Assert.Contains("Benachrichtigungen wurden nicht erlaubt.", phone.Execute("tap FCM prüfen"));
         }
         finally
         {
