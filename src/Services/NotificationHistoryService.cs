@@ -343,9 +343,10 @@ public class NotificationHistoryService
                 SQLiteOpenFlags.Create |
                 SQLiteOpenFlags.SharedCache;
 
-            _database = new SQLiteAsyncConnection(_dbPath, flags);
-            await _database.CreateTableAsync<LocalNotificationItem>();
+            var database = new SQLiteAsyncConnection(_dbPath, flags);
+            await database.CreateTableAsync<LocalNotificationItem>();
 
+            _database = database;
             return _database;
         }
         finally

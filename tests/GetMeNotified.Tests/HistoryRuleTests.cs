@@ -82,6 +82,20 @@ public class HistoryRuleTests
     }
 
     [Fact]
+    public async Task FirstUse_TwoCallsAtOnce_BothWaitForTheTable()
+    {
+        // The race needs a warm thread pool, so it is tried on a few fresh phones.
+        for (var round = 0; round < 10; round++)
+        {
+            var history = StartHistory();
+
+            var counts = await Task.WhenAll(history.CountAsync(), history.CountAsync());
+
+            Assert.Equal([0, 0], counts);
+        }
+    }
+
+    [Fact]
     public async Task MarkAsReadAndDelete_OfAnUnknownId_GiveFalse()
     {
         var history = StartHistory();
