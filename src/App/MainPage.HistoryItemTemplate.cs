@@ -6,7 +6,7 @@ using Microsoft.Maui.Graphics;
 
 public partial class MainPage : ContentPage
 {
-    // Item template of the history list that InitializeComponent builds in MainPage.3.xaml.cs.
+    // Item template of the history list that InitializeComponent builds in MainPage.Layout.cs.
     internal static object LoadHistoryItemTemplate()
     {
         var stateLabel = new Label { FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = Color.FromArgb("#374151") };
