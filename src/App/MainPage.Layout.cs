@@ -1,8 +1,5 @@
 using Microsoft.Maui.Controls.Shapes;
 using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Net.Http;
-using System.Text.Json;
 
 namespace GetMeNotified.App;
 
