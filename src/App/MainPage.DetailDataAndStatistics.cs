@@ -226,7 +226,7 @@ public partial class MainPage : ContentPage
 
             // Only the newest 500 entries are loaded, so every range, including "Alle", covers at
             // most those.
-            var items = await service.GetLatestAsync(500);
+            var items = await service.GetLatestAsync(NotificationHistoryService.MaxLocalItems);
 
             var filteredItems = items
                 .Where(filter)

@@ -14,7 +14,7 @@ public class NotificationHistoryService
     /// Rows beyond this count, ordered by CreatedAtUtc newest first, are deleted after every add or
     /// update.
     /// </summary>
-    private const int MaxLocalItems = 500;
+    internal const int MaxLocalItems = 500;
 
     private readonly string _dbPath;
     private SQLiteAsyncConnection? _database;
